@@ -1,0 +1,7 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+namespace EbookDownloader.Windows;
+/// <summary>
+/// One value for each link kind that SourceUrls checks.
+/// </summary>
+internal enum BrowserMode { Book,Catalog,Audio }
