@@ -13,7 +13,6 @@ public partial class BrowserWindow : Window
     private bool _running;
     private bool _closed;
     private bool _detected;
-    private TaskCompletionSource<CoreWebView2NavigationCompletedEventArgs>? _navigation;
     public event Action? StopRequested;
     public event Action? StartCrawlRequested;
     public event Action<Uri>? AudioItemDetected;
@@ -31,7 +30,6 @@ public partial class BrowserWindow : Window
     {
         if (!args.IsSuccess)
             return;
-        Web.CoreWebView2.NavigationCompleted += (_, e) => _navigation?.TrySetResult(e);
         // Every media request the page makes is a candidate audio source.
         if (_mode == BrowserMode.Audio)
         {
@@ -55,15 +53,22 @@ public partial class BrowserWindow : Window
         if (_closed)
             throw new InvalidOperationException(Ui.Text($"Cửa sổ trình duyệt đã đóng: {url}", $"The browser window is closed: {url}"));
         await Web.EnsureCoreWebView2Async();
-        var navigation = _navigation = new TaskCompletionSource<CoreWebView2NavigationCompletedEventArgs>();
-        using (token.Register(() => navigation.TrySetCanceled(token)))
+        var navigation = new TaskCompletionSource<CoreWebView2NavigationCompletedEventArgs>();
+        void Completed(object? sender, CoreWebView2NavigationCompletedEventArgs e) => navigation.TrySetResult(e);
+        Web.CoreWebView2.NavigationCompleted += Completed;
+        try
         {
+            using var cancel = token.Register(() => navigation.TrySetCanceled(token));
             Web.CoreWebView2.Navigate(url.AbsoluteUri);
             var result = await navigation.Task;
             if (result.HttpStatusCode >= 400)
                 throw new InvalidOperationException($"HTTP {result.HttpStatusCode}: {url}");
             if (!result.IsSuccess)
                 throw new InvalidOperationException($"{result.WebErrorStatus}: {url}");
+        }
+        finally
+        {
+            Web.CoreWebView2.NavigationCompleted -= Completed;
         }
         return JsonSerializer.Deserialize<string>(await Web.CoreWebView2.ExecuteScriptAsync("document.documentElement.outerHTML"))!;
     }
