@@ -88,6 +88,19 @@ internal static class Program
         return html;
     }
 
+    /// <summary>
+    /// Null, with a "Failed" line, when the page can't be read.
+    /// </summary>
+    private static async Task<string?> TryReadPage(Uri url)
+    {
+        try { return await ReadPage(url); }
+        catch (HttpRequestException exception)
+        {
+            Console.WriteLine($"Failed: {exception.Message}");
+            return null;
+        }
+    }
+
     private static void Check(HttpResponseMessage response, Uri url)
     {
         if (!response.IsSuccessStatusCode)
@@ -151,13 +164,8 @@ internal static class Program
     /// </summary>
     private static async Task<bool?> Book(Uri url)
     {
-        string html;
-        try { html = await ReadPage(url); }
-        catch (HttpRequestException exception)
-        {
-            Console.WriteLine($"Failed: {exception.Message}");
+        if (await TryReadPage(url) is not { } html)
             return false;
-        }
         var files = Links(html, url).Where(u => _extensions.Contains(Path.GetExtension(u.AbsolutePath).ToLowerInvariant())).ToList();
         if (files.Count == 0)
         {
@@ -200,13 +208,8 @@ internal static class Program
         {
             var path = catalog.AbsolutePath;
             var page = number == 1 ? catalog : new UriBuilder(catalog) { Path = path.EndsWith(".html", StringComparison.Ordinal) ? $"{path[..^5]}_{number}.html" : $"{path}_{number}" }.Uri;
-            string html;
-            try { html = await ReadPage(page); }
-            catch (HttpRequestException exception)
-            {
-                Console.WriteLine($"Failed: {exception.Message}");
+            if (await TryReadPage(page) is not { } html)
                 return 1;
-            }
             var books = Links(html, page).Where(u => u.Host == catalog.Host && u.AbsolutePath.EndsWith(".html", StringComparison.Ordinal) && !u.AbsolutePath.Contains("/the-loai-") && seen.Add(u)).ToList();
             if (books.Count == 0)
                 break;

@@ -10,6 +10,8 @@ public static class Site
 {
     private const int BooksPerPage = 3;
     private static readonly string Data = Path.Combine(AppContext.BaseDirectory, "data");
+    private static readonly string[][] Books = Rows("books.tsv");
+    private static readonly string[][] Audiobooks = Rows("audiobooks.tsv");
 
     /// <summary>
     /// Serves http://127.0.0.1:PORT/ until stopped.
@@ -57,24 +59,22 @@ public static class Site
 
     private static (int, string, string) Answer(string path)
     {
-        var books = Rows("books.tsv");
         Match m;
         // Catalog: every book, BooksPerPage a page; "_N" before ".html" is page N.
         if ((m = Regex.Match(path, @"^/the-loai-[^/]*?(?:_(\d+))?\.html$")).Success)
         {
             var page = m.Groups[1].Success ? int.Parse(m.Groups[1].Value) : 1;
-            return Html("Thể loại", string.Concat(books.Skip((page - 1) * BooksPerPage).Take(BooksPerPage).Select(b => $"<p><a href=\"/{b[0]}.html\">{b[1]}</a></p>")));
+            return Html("Thể loại", string.Concat(Books.Skip((page - 1) * BooksPerPage).Take(BooksPerPage).Select(b => $"<p><a href=\"/{b[0]}.html\">{b[1]}</a></p>")));
         }
-        if ((m = Regex.Match(path, @"^/([^/]+)\.html$")).Success && books.FirstOrDefault(b => b[0] == m.Groups[1].Value) is { } book)
+        if ((m = Regex.Match(path, @"^/([^/]+)\.html$")).Success && Books.FirstOrDefault(b => b[0] == m.Groups[1].Value) is { } book)
             return book[4].Length > 0 ? (int.Parse(book[4]), "text/plain", "Forbidden") :
                 Html(book[1], $"<p><a href=\"/the-loai-{Uri.EscapeDataString(book[2])}.html\">{book[2]}</a></p>" +
                               string.Concat(book[3].Split(' ').Select(f => $"<p><a href=\"/files/{book[0]}.{f}\">{f.ToUpperInvariant()}</a></p>")));
-        if ((m = Regex.Match(path, @"^/files/([^/]+)\.(\w+)$")).Success && books.FirstOrDefault(b => b[0] == m.Groups[1].Value && b[3].Split(' ').Contains(m.Groups[2].Value)) is { } file)
+        if ((m = Regex.Match(path, @"^/files/([^/]+)\.(\w+)$")).Success && Books.FirstOrDefault(b => b[0] == m.Groups[1].Value && b[3].Split(' ').Contains(m.Groups[2].Value)) is { } file)
             return Download(file[1], m.Groups[2].Value);
-        var audiobooks = Rows("audiobooks.tsv");
-        if ((m = Regex.Match(path, @"^/sach-noi/([^/]+)\.html$")).Success && audiobooks.FirstOrDefault(a => a[0] == m.Groups[1].Value) is { } audiobook)
+        if ((m = Regex.Match(path, @"^/sach-noi/([^/]+)\.html$")).Success && Audiobooks.FirstOrDefault(a => a[0] == m.Groups[1].Value) is { } audiobook)
             return Html(audiobook[1], string.Concat(audiobook[2].Split(' ').Select(t => $"<p>{t}<audio controls src=\"/audio/{audiobook[0]}/{t}\"></audio></p>")));
-        if ((m = Regex.Match(path, @"^/audio/([^/]+)/([^/]+)$")).Success && audiobooks.FirstOrDefault(a => a[0] == m.Groups[1].Value && a[2].Split(' ').Contains(m.Groups[2].Value)) is { } track)
+        if ((m = Regex.Match(path, @"^/audio/([^/]+)/([^/]+)$")).Success && Audiobooks.FirstOrDefault(a => a[0] == m.Groups[1].Value && a[2].Split(' ').Contains(m.Groups[2].Value)) is { } track)
             return Download(track[1], m.Groups[2].Value);
         // archive.org: an item's metadata, and its files unless marked private.
         if ((m = Regex.Match(path, @"^/(metadata|download)/([\w.-]+)(?:/(.+))?$")).Success && File.Exists(Path.Combine(Data, "archive", m.Groups[2].Value + ".json")))
