@@ -258,7 +258,7 @@ public partial class MainWindow : Window
         // The last output line must hold the JSON track list. Any failure, or a pending window
         // close, returns false so the caller may try another route.
         if (preview?.ExitCode != 0 || _closeWhenDone || preview.LastOutput is not { } output ||
-            JsonSerializer.Deserialize<AudioPreview>(output) is not { } result)
+            ReadPreview(output) is not { } result)
         {
             return false;
         }
@@ -531,5 +531,13 @@ public partial class MainWindow : Window
     /// and "Numbers" exactly.
     /// </summary>
     private record AudioPreview(int Total, int[] Numbers);
+
+    /// <summary>Null when the line is not a JSON track list, such as a log message.</summary>
+    private static AudioPreview? ReadPreview(string line)
+    {
+        try { return JsonSerializer.Deserialize<AudioPreview>(line); }
+        catch (JsonException) { return null; }
+    }
+
     private enum Page { Book, Crawl, Audio }
 }
