@@ -1,5 +1,3 @@
-using System.Text.Json;
-using System.Text.Json.Serialization;
 namespace EbookDownloader.Windows;
 /// <summary>
 /// One value for each link kind that SourceUrls checks.
