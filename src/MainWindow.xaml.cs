@@ -424,15 +424,11 @@ public partial class MainWindow : Window
     {
         try
         {
-            var startInfo = new ProcessStartInfo("https://vendor.example/products/reader-app")
-            {
-                UseShellExecute = true
-            };
-            using var process = Process.Start(startInfo);
+            using var process = Process.Start(new ProcessStartInfo("https://vendor.example/products/reader-app") { UseShellExecute = true });
         }
         catch (System.ComponentModel.Win32Exception exception)
         {
-            MessageBox.Show(this, exception.Message, "MIROVIA Book 1.1");
+            MessageBox.Show(this, exception.Message, Title);
         }
     }
 
